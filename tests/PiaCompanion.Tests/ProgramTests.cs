@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace PiaNative.Tests
+{
+    public class ProgramTests
+    {
+        static Button Field(MainForm form, string name) { return (Button)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form); }
+
+        [Fact]
+        public void StartAndStopTurnTheStoredModeAndLogonEntryOnAndOff()
+        {
+            string installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PiaCompanion4.0");
+            string installedExe = Path.Combine(installDir, "Pia戏唱歌伴侣4.0.exe");
+            try
+            {
+                using (MainForm form = Program.CreateMainForm(new string[0]))
+                {
+                    form.Show();
+                    Button start = Field(form, "start"), stop = Field(form, "stop");
+                    start.PerformClick();
+                    Assert.True(Persistence.Enabled);
+                    using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                        Assert.Equal("\"" + installedExe + "\" --background", run.GetValue("PiaCompanion4.0"));
+                    Assert.True(File.Exists(installedExe));
+                    Assert.False(start.Enabled);
+                    Assert.True(stop.Enabled);
+                    stop.PerformClick();
+                    Assert.False(Persistence.Enabled);
+                    using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                        Assert.Null(run.GetValue("PiaCompanion4.0"));
+                    Assert.True(start.Enabled);
+                }
+            }
+            finally
+            {
+                Persistence.Disable();
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\PiaCompanion", false);
+                if (Directory.Exists(installDir)) Directory.Delete(installDir, true);
+            }
+        }
+
+        [Fact]
+        public void BackgroundArgumentStartsMinimized()
+        {
+            using (MainForm form = Program.CreateMainForm(new[] { "--background" }))
+                Assert.Equal(FormWindowState.Minimized, form.WindowState);
+        }
+    }
+}
