@@ -216,7 +216,7 @@ namespace PiaNative
                                                     // from earlier passes included.
                                                     if (buffer[ni + 3] >= 200) { isOutline = true; break; }
                                                 }
-                                            if (isOutline) { orig2[idx] = (byte)or; orig2[idx + 1] = (byte)og; orig2[idx + 2] = (byte)ob; orig2[idx + 3] = 255; }
+                                            if (isOutline) { orig2[idx] = (byte)ob; orig2[idx + 1] = (byte)og; orig2[idx + 2] = (byte)or; orig2[idx + 3] = 255; }
                                         }
                                     }
                                 buffer = orig2;
