@@ -13,7 +13,7 @@ namespace PiaNative.Tests
     {
         static string PickMultiline(string html) { return (string)typeof(MainForm).GetMethod("PickMultiline", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { html, "bt-name" }); }
 
-        static object Field(MainForm form, string name) { return typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form); }
+        internal static object Field(MainForm form, string name) { return typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form); }
 
         [Fact]
         public void AnnouncementKeepsUpToFiveDecodedNonBlankLines()

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -9,8 +8,6 @@ namespace PiaNative.Tests
 {
     public class ProgramTests
     {
-        static Button Field(MainForm form, string name) { return (Button)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form); }
-
         [Fact]
         public void StartAndStopTurnTheStoredModeAndLogonEntryOnAndOff()
         {
@@ -21,7 +18,7 @@ namespace PiaNative.Tests
                 using (MainForm form = Program.CreateMainForm(new string[0]))
                 {
                     form.Show();
-                    Button start = Field(form, "start"), stop = Field(form, "stop");
+                    Button start = (Button)MainFormTests.Field(form, "start"), stop = (Button)MainFormTests.Field(form, "stop");
                     start.PerformClick();
                     Assert.True(Persistence.Enabled);
                     using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
