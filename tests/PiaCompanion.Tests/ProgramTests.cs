@@ -4,6 +4,9 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
+// Windows Forms under Mono is not safe to drive from several threads at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PiaNative.Tests
 {
     public class ProgramTests
