@@ -141,7 +141,7 @@ namespace PiaNative {
             using (SolidBrush brush = new SolidBrush(ForeColor)) {
                 if (Text.Contains('\n')) {
                     g.SetClip(ClientRectangle);
-                    StringFormat format=new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center};
+                    using (StringFormat format=new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center})
                     g.DrawString(Text,Font,brush,ClientRectangle,format);
                     return;
                 }
