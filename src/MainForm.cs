@@ -35,9 +35,9 @@ namespace PiaNative
         private readonly Button start = new Button();
         private readonly Button stop = new Button();
         private readonly Label status = new Label();
-        private readonly System.Windows.Forms.Timer remote = new System.Windows.Forms.Timer();
+        private readonly System.Windows.Forms.Timer remoteTextTimer = new System.Windows.Forms.Timer();
         private readonly MarqueeLabel title = new MarqueeLabel();
-        private readonly SharpLabel mid = new SharpLabel();
+        private readonly SharpLabel announcement = new SharpLabel();
         public event EventHandler StartRequested;
         public event EventHandler StopRequested;
 
@@ -114,7 +114,7 @@ namespace PiaNative
         private void ApplySkinColors()
         {
             title.ForeColor = Color.White;
-            mid.ForeColor = Color.White;
+            announcement.ForeColor = Color.White;
             Button[] btns = new Button[] { start, stop };
             foreach (Button b in btns)
             {
@@ -195,7 +195,7 @@ namespace PiaNative
                                 // Writes go to a copy while neighbours are read from buffer, so
                                 // pixels filled in this pass cannot seed more filling in the same
                                 // pass. Each pass therefore widens the shape by exactly one pixel.
-                                byte[] orig2 = (byte[])buffer.Clone();
+                                byte[] grown = (byte[])buffer.Clone();
                                 int or = outR[pass], og = outG[pass], ob = outB[pass];
                                 // Border rows and columns are skipped so every neighbour index
                                 // stays inside the buffer. For example, at y = 1, x = 1, idx =
@@ -216,10 +216,10 @@ namespace PiaNative
                                                     // from earlier passes included.
                                                     if (buffer[ni + 3] >= 200) { isOutline = true; break; }
                                                 }
-                                            if (isOutline) { orig2[idx] = (byte)ob; orig2[idx + 1] = (byte)og; orig2[idx + 2] = (byte)or; orig2[idx + 3] = 255; }
+                                            if (isOutline) { grown[idx] = (byte)ob; grown[idx + 1] = (byte)og; grown[idx + 2] = (byte)or; grown[idx + 3] = 255; }
                                         }
                                     }
-                                buffer = orig2;
+                                buffer = grown;
                             }
                             System.Runtime.InteropServices.Marshal.Copy(buffer, 0, bd.Scan0, total);
                             img32.UnlockBits(bd);
@@ -319,14 +319,14 @@ namespace PiaNative
             title.Bounds = new Rectangle(20, 100, 440, 30);
             Controls.Add(title);
             title.BringToFront();
-            mid.Text = "";
-            mid.Font = new Font("Microsoft YaHei UI", 10, System.Drawing.FontStyle.Bold);
-            mid.ForeColor = Color.White;
-            mid.BackColor = Color.Transparent;
-            mid.TextAlign = ContentAlignment.MiddleCenter;
-            mid.Bounds = new Rectangle(40, 146, 400, 92);
-            Controls.Add(mid);
-            mid.BringToFront();
+            announcement.Text = "";
+            announcement.Font = new Font("Microsoft YaHei UI", 10, System.Drawing.FontStyle.Bold);
+            announcement.ForeColor = Color.White;
+            announcement.BackColor = Color.Transparent;
+            announcement.TextAlign = ContentAlignment.MiddleCenter;
+            announcement.Bounds = new Rectangle(40, 146, 400, 92);
+            Controls.Add(announcement);
+            announcement.BringToFront();
             start.Text = "启动净化"; stop.Text = "关闭净化";
             start.Bounds = new Rectangle(60, 240, 170, 42); stop.Bounds = new Rectangle(250, 240, 170, 42);
             status.Text = "";
@@ -336,10 +336,10 @@ namespace PiaNative
             Controls.Add(status);
             // The first fetch happens immediately. After that it repeats every 3 seconds. The
             // WinForms timer ticks on the UI thread, so the async method resumes there.
-            LoadRemoteText(mid);
-            remote.Interval = 3000;
-            remote.Tick += (sender, args) => LoadRemoteText(mid);
-            remote.Start();
+            LoadRemoteText(announcement);
+            remoteTextTimer.Interval = 3000;
+            remoteTextTimer.Tick += (sender, args) => LoadRemoteText(announcement);
+            remoteTextTimer.Start();
             foreach (Button b in new[] { start, stop })
             {
                 b.FlatStyle = FlatStyle.Flat;
