@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -115,8 +117,7 @@ namespace PiaNative
         {
             title.ForeColor = Color.White;
             announcement.ForeColor = Color.White;
-            Button[] btns = new Button[] { start, stop };
-            foreach (Button b in btns)
+            foreach (Button b in new[] { start, stop })
             {
                 b.ForeColor = Color.FromArgb(150, 56, 96);
                 b.BackColor = Color.White;
@@ -167,13 +168,13 @@ namespace PiaNative
                                 gfx.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                                 gfx.DrawImage(orig, 0, 0, 480, 252);
                             }
-                            System.Drawing.Rectangle rect = new System.Drawing.Rectangle(0, 0, 480, 252);
+                            Rectangle rect = new Rectangle(0, 0, 480, 252);
                             System.Drawing.Imaging.BitmapData bd = img32.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                             // For a new 480-wide 32bpp bitmap the stride is 480 * 4 = 1920, so
                             // total = 1920 * 252 = 483840 bytes.
                             int total = Math.Abs(bd.Stride) * bd.Height;
                             byte[] buffer = new byte[total];
-                            System.Runtime.InteropServices.Marshal.Copy(bd.Scan0, buffer, 0, total);
+                            Marshal.Copy(bd.Scan0, buffer, 0, total);
                             // Alpha is forced to 0 or 255 (threshold 80). A semi-transparent edge
                             // would blend with the magenta background and miss the transparency
                             // key. Cleared pixels also get zero colour.
@@ -221,7 +222,7 @@ namespace PiaNative
                                     }
                                 buffer = grown;
                             }
-                            System.Runtime.InteropServices.Marshal.Copy(buffer, 0, bd.Scan0, total);
+                            Marshal.Copy(buffer, 0, bd.Scan0, total);
                             img32.UnlockBits(bd);
                             // The image is published before the flag. OnPaintBackground checks
                             // both the flag and the null case.
@@ -261,11 +262,11 @@ namespace PiaNative
                             // unmodified soft alpha.
                             try
                             {
-                                System.Drawing.Rectangle rect = new System.Drawing.Rectangle(0, 0, 134, 130);
+                                Rectangle rect = new Rectangle(0, 0, 134, 130);
                                 System.Drawing.Imaging.BitmapData bd = img32.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                                 int stride = bd.Stride;
                                 byte[] buffer = new byte[stride * 130];
-                                System.Runtime.InteropServices.Marshal.Copy(bd.Scan0, buffer, 0, buffer.Length);
+                                Marshal.Copy(bd.Scan0, buffer, 0, buffer.Length);
                                 for (int y = 0; y < 130; y++)
                                     for (int x = 0; x < 134; x++)
                                     {
@@ -277,7 +278,7 @@ namespace PiaNative
                                         if (a >= 170) { buffer[i + 3] = 255; }
                                         else { buffer[i + 3] = 0; }
                                     }
-                                System.Runtime.InteropServices.Marshal.Copy(buffer, 0, bd.Scan0, buffer.Length);
+                                Marshal.Copy(buffer, 0, bd.Scan0, buffer.Length);
                                 img32.UnlockBits(bd);
                             }
                             catch { }
@@ -290,8 +291,8 @@ namespace PiaNative
                 // The continuations run on the synchronization context current when LoadSkin is
                 // called. Colour changes and Invalidate therefore run on the UI thread, and only
                 // after a successful load.
-                tCat.ContinueWith(_ => { try { if (skinReady) { ApplySkinColors(); Invalidate(); } } catch { } }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
-                tLogo.ContinueWith(_ => { try { if (logoReady) Invalidate(); } catch { } }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
+                tCat.ContinueWith(_ => { try { if (skinReady) { ApplySkinColors(); Invalidate(); } } catch { } }, TaskScheduler.FromCurrentSynchronizationContext());
+                tLogo.ContinueWith(_ => { try { if (logoReady) Invalidate(); } catch { } }, TaskScheduler.FromCurrentSynchronizationContext());
             }
             catch { }
         }
@@ -313,14 +314,14 @@ namespace PiaNative
             using (Icon ico = new Icon(s, new Size(32, 32)))
                 Icon = (Icon)ico.Clone();
             title.Text = "Pia戏唱歌伴侣v4.7";
-            title.Font = new Font("Microsoft YaHei UI", 20, System.Drawing.FontStyle.Bold);
+            title.Font = new Font("Microsoft YaHei UI", 20, FontStyle.Bold);
             title.ForeColor = Color.White;
             title.BackColor = Color.Transparent;
             title.Bounds = new Rectangle(20, 100, 440, 30);
             Controls.Add(title);
             title.BringToFront();
             announcement.Text = "";
-            announcement.Font = new Font("Microsoft YaHei UI", 10, System.Drawing.FontStyle.Bold);
+            announcement.Font = new Font("Microsoft YaHei UI", 10, FontStyle.Bold);
             announcement.ForeColor = Color.White;
             announcement.BackColor = Color.Transparent;
             announcement.TextAlign = ContentAlignment.MiddleCenter;
@@ -453,9 +454,9 @@ namespace PiaNative
             s = System.Text.RegularExpressions.Regex.Replace(s, "<[^>]+>", "");
             s = System.Net.WebUtility.HtmlDecode(s);
             string[] parts = s.Split('\n');
-            System.Collections.Generic.List<string> lines = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(parts, l => l.Trim()), l => l != ""));
+            List<string> lines = parts.Select(l => l.Trim()).Where(l => l != "").ToList();
             // At most 5 non-blank trimmed lines are kept.
-            if (lines.Count > 5) lines = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(lines, 5));
+            if (lines.Count > 5) lines = lines.Take(5).ToList();
             return string.Join("\n", lines).Trim();
         }
 
