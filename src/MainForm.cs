@@ -92,7 +92,7 @@ namespace PiaNative
                 Graphics g = e.Graphics;
                 // Magenta equals TransparencyKey, so any pixel left in this exact colour is
                 // transparent. Any pixel blended with it is not an exact match and shows.
-                g.Clear(Color.FromArgb(255, 0, 255));
+                g.Clear(Color.Magenta);
                 // The skin fills the lower part of the window: y 68 plus height 252 equals the
                 // 320-pixel client height.
                 g.DrawImage(skinCat, new Rectangle(0, 68, ClientRectangle.Width, 252), new Rectangle(0, 0, skinCat.Width, skinCat.Height), GraphicsUnit.Pixel);
@@ -304,8 +304,8 @@ namespace PiaNative
             FormBorderStyle = FormBorderStyle.None;
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
-            BackColor = Color.FromArgb(255, 0, 255);
-            TransparencyKey = Color.FromArgb(255, 0, 255);
+            BackColor = Color.Magenta;
+            TransparencyKey = Color.Magenta;
             ForeColor = Color.White;
             Font = new Font("Microsoft YaHei UI", 10);
             DoubleBuffered = true;
@@ -371,7 +371,7 @@ namespace PiaNative
                     using (SolidBrush sb = new SolidBrush(Color.FromArgb(110, 255, 255, 255)))
                         e.Graphics.FillRectangle(sb, 2, 2, 26, 22);
                 }
-                using (Pen p = new Pen(minHover ? Color.FromArgb(255, 255, 255) : Color.FromArgb(230, 230, 230), minHover ? 2.8f : 2.2f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round })
+                using (Pen p = new Pen(minHover ? Color.White : Color.FromArgb(230, 230, 230), minHover ? 2.8f : 2.2f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round })
                 {
                     e.Graphics.DrawRectangle(p, 5, 4, 20, 20);
                     e.Graphics.DrawLine(p, 10, 14, 20, 14);
@@ -391,7 +391,7 @@ namespace PiaNative
                     using (SolidBrush sb = new SolidBrush(Color.FromArgb(110, 255, 255, 255)))
                         e.Graphics.FillRectangle(sb, 2, 2, 26, 22);
                 }
-                using (Pen p = new Pen(closeHover ? Color.FromArgb(255, 255, 255) : Color.FromArgb(230, 230, 230), closeHover ? 2.8f : 2.2f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round })
+                using (Pen p = new Pen(closeHover ? Color.White : Color.FromArgb(230, 230, 230), closeHover ? 2.8f : 2.2f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round })
                 {
                     e.Graphics.DrawRectangle(p, 4, 4, 22, 20);
                     e.Graphics.DrawLine(p, 8, 8, 22, 20);
